@@ -12,8 +12,8 @@ namespace MSLicenseAgent_NG
     {
         static string target = "localhost";
         static string version = Assembly.GetExecutingAssembly().GetName().Version.ToString().Substring(0, 5);
-        static string postURL = "https://reports.example/api/server/report";
-        static string udateURL = "https://updates.example/licenseAgent/latest/";
+        static string postURL = Environment.GetEnvironmentVariable("MSLA_POST_URL") ?? "https://reports.example/api/server/report";
+        static string udateURL = Environment.GetEnvironmentVariable("MSLA_UPDATE_URL") ?? "https://updates.example/licenseAgent/latest/";
 
         private void uninstall(Helper pHelper, bool pDebug)
         {

@@ -197,7 +197,7 @@ namespace MSLicenseAgent_NG
                                 dynamic sql_instance = new JObject();
                                 sql_instance.Filename = log;
                                 sql_instance.Entry = line;
-                                ((dynamic)pContainer).Software.MSSQL.Logs.Add(sql_instance);
+                                ((dynamic)pContainer).Software.Logs.MSSQL.Add(sql_instance);
                             }
 
                         }

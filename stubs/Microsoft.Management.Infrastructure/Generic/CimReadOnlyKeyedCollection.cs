@@ -1,0 +1,24 @@
+// Stands in for WMI (the package Microsoft.Management.Infrastructure): the properties of an instance, by name.
+using System.Collections.Generic;
+
+namespace Microsoft.Management.Infrastructure.Generic
+{
+    public class CimReadOnlyKeyedCollection<T> where T : class
+    {
+        private readonly IDictionary<string, T> _items;
+
+        internal CimReadOnlyKeyedCollection(IDictionary<string, T> pItems)
+        {
+            _items = pItems;
+        }
+
+        public T this[string pKey]
+        {
+            get
+            {
+                T item;
+                return _items.TryGetValue(pKey, out item) ? item : null;
+            }
+        }
+    }
+}
