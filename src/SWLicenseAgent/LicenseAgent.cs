@@ -324,7 +324,7 @@ namespace MSLicenseAgent_NG
 
 
                 // Get Logs and Errors from SQL-CEIP-Services
-                string[] dirs = System.IO.Directory.GetDirectories(@"C:\Program Files (x86)\", "Microsoft*SQL*");
+                string[] dirs = System.IO.Directory.Exists(@"C:\Program Files (x86)\") ? System.IO.Directory.GetDirectories(@"C:\Program Files (x86)\", "Microsoft*SQL*") : new string[0];
                 for (int i = 0; i < dirs.Length; i++)
                 {
                     string path = dirs[i];

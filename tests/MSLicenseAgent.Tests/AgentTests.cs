@@ -68,6 +68,8 @@ namespace MSLicenseAgent.Tests
             using (Drive drive = new Drive())
             {
                 drive.WriteRepository(repository => ((JObject)repository[@"root\cimv2"]).Remove("Win32_TSLicenseKeyPack"));
+                // a 32-bit Windows has no Program Files (x86)
+                Directory.Delete(Path.Combine(drive.Root, @"C:\Program Files (x86)\"));
                 drive.StartServer(Drive.AgentVersion);
 
                 string output = drive.Run("--debug");
@@ -95,6 +97,11 @@ namespace MSLicenseAgent.Tests
                 Assert.Contains("GET /licenseAgent/latest/MS_LA_setup.msi: answered 200", drive.ServerOutput);
                 Assert.False(File.Exists(Path.Combine(drive.Root, @"C:\Windows\Temp\MSLicenseAgent_setup.msi")));
                 Assert.Contains("InstanceID: 10000", drive.EventLog);
+
+                // the update is gone from the server: its 404 is no installer
+                File.Delete(Path.Combine(drive.Root, "server", "updates", "MS_LA_setup.msi"));
+                Assert.Contains("\t- failed", drive.Run());
+                Assert.Contains("InstanceID: 11000", drive.EventLog);
             }
         }
 

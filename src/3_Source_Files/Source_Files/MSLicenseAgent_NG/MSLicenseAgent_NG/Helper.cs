@@ -223,7 +223,7 @@ namespace MSLicenseAgent_NG
                     {
                         if (File.Exists(_setupFile))
                             File.Delete(_setupFile);
-                        using (HttpResponseMessage response = await client.GetAsync(pURL + _installer))
+                        using (HttpResponseMessage response = (await client.GetAsync(pURL + _installer)).EnsureSuccessStatusCode())
                         using (FileStream filestream = new FileStream(_setupFile, FileMode.CreateNew))
                             await response.Content.CopyToAsync(filestream);                            
                         Launch(_setupFile, "/passive");
