@@ -1,5 +1,4 @@
 using Microsoft.Management.Infrastructure;
-using Microsoft.Management.Infrastructure.Generic;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -71,7 +70,7 @@ namespace MSLicenseAgent_NG
                 {
                     foreach (var mInstance in result)
                     {
-                        pContainer.Software.Hostinfo.Serial = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["SerialNumber"].Value.ToString();
+                        pContainer.Software.Hostinfo.Serial = mInstance.CimInstanceProperties["SerialNumber"].Value.ToString();
                     }
                 }
                 catch (Exception e)
@@ -85,9 +84,9 @@ namespace MSLicenseAgent_NG
                     result = pCimSession.QueryInstances(@"root\cimv2", "WQL", cSystem);
                     foreach (var mInstance in result)
                     {
-                        pContainer.Software.Hostinfo.Hostname = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Name"].Value.ToString() + " (" + ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Domain"].Value.ToString() + ")";
-                        pContainer.Software.Hostinfo.Model = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Model"].Value.ToString();
-                        pContainer.Software.Hostinfo.Vendor = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Manufacturer"].Value.ToString();
+                        pContainer.Software.Hostinfo.Hostname = mInstance.CimInstanceProperties["Name"].Value.ToString() + " (" + mInstance.CimInstanceProperties["Domain"].Value.ToString() + ")";
+                        pContainer.Software.Hostinfo.Model = mInstance.CimInstanceProperties["Model"].Value.ToString();
+                        pContainer.Software.Hostinfo.Vendor = mInstance.CimInstanceProperties["Manufacturer"].Value.ToString();
                     }
                 }
                 catch (Exception e)
@@ -101,11 +100,11 @@ namespace MSLicenseAgent_NG
                     result = pCimSession.QueryInstances(@"root\cimv2", "WQL", cOs);
                     foreach (var mInstance in result)
                     {
-                        DateTime vInstallDate = DateTime.Parse(((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["InstallDate"].Value.ToString());
+                        DateTime vInstallDate = DateTime.Parse(mInstance.CimInstanceProperties["InstallDate"].Value.ToString());
                         DateTime vDatumHeute = vInstallDate.Date;
 
                         pContainer.Software.Hostinfo.Installdate = vDatumHeute.ToString().Remove(10);
-                        pContainer.Software.Hostinfo.Os = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Caption"].Value.ToString();
+                        pContainer.Software.Hostinfo.Os = mInstance.CimInstanceProperties["Caption"].Value.ToString();
                         if (pContainer.Software.Hostinfo.Os.Value.Contains("2008"))
                         {
                             cRootVirt = @"root\virtualization";
@@ -124,10 +123,10 @@ namespace MSLicenseAgent_NG
                     foreach (var mInstance in result)
                     {
                         dynamic token = new JObject();
-                        token.Name = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Name"].Value.ToString();
-                        token.Publisher = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Vendor"].Value.ToString();
-                        token.Description = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Description"].Value.ToString();
-                        token.Version = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Version"].Value.ToString();
+                        token.Name = mInstance.CimInstanceProperties["Name"].Value.ToString();
+                        token.Publisher = mInstance.CimInstanceProperties["Vendor"].Value.ToString();
+                        token.Description = mInstance.CimInstanceProperties["Description"].Value.ToString();
+                        token.Version = mInstance.CimInstanceProperties["Version"].Value.ToString();
                         pContainer.Software.Inventory.Add(token);
                     }
                 }
@@ -143,10 +142,10 @@ namespace MSLicenseAgent_NG
                     foreach (var mInstance in result)
                     {
                         dynamic token = new JObject();
-                        token.Description = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Description"].Value.ToString();
-                        token.KMS = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["KeyManagementServiceMachine"].Value.ToString();
-                        token.ProductKeyID = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["ProductKeyID"].Value.ToString();
-                        token.Status = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["LicenseStatus"].Value.ToString();
+                        token.Description = mInstance.CimInstanceProperties["Description"].Value.ToString();
+                        token.KMS = mInstance.CimInstanceProperties["KeyManagementServiceMachine"].Value.ToString();
+                        token.ProductKeyID = mInstance.CimInstanceProperties["ProductKeyID"].Value.ToString();
+                        token.Status = mInstance.CimInstanceProperties["LicenseStatus"].Value.ToString();
 
                         pContainer.Software.Licenses.Add(token);
                     }
@@ -163,12 +162,12 @@ namespace MSLicenseAgent_NG
                     result = pCimSession.QueryInstances(@"root\cimv2", "WQL", cTSLKeyPacket);
                     foreach (var mInstance in result)
                     {
-                        if (!(((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["TotalLicenses"].Value.ToString().Equals(@"4294967295")))
+                        if (!(mInstance.CimInstanceProperties["TotalLicenses"].Value.ToString().Equals(@"4294967295")))
                         {
                             dynamic token = new JObject();
-                            token.Type = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["TypeAndModel"].Value.ToString();
-                            token.Amount = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["TotalLicenses"].Value.ToString();
-                            token.Version = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["ProductVersion"].Value.ToString();
+                            token.Type = mInstance.CimInstanceProperties["TypeAndModel"].Value.ToString();
+                            token.Amount = mInstance.CimInstanceProperties["TotalLicenses"].Value.ToString();
+                            token.Version = mInstance.CimInstanceProperties["ProductVersion"].Value.ToString();
                             pContainer.Software.RDS_CALs.Add(token);
                         }
                     }
@@ -185,8 +184,8 @@ namespace MSLicenseAgent_NG
                     foreach (var mInstance in result)
                     {
                         dynamic token = new JObject();
-                        token.Name = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Name"].Value.ToString();
-                        token.Description = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Caption"].Value.ToString();
+                        token.Name = mInstance.CimInstanceProperties["Name"].Value.ToString();
+                        token.Description = mInstance.CimInstanceProperties["Caption"].Value.ToString();
 
                         pContainer.Software.Features.Add(token);
                     }
@@ -204,18 +203,18 @@ namespace MSLicenseAgent_NG
                     foreach (var mInstance in result)
                     {
                         dynamic token = new JObject();
-                        token.Name = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["ElementName"].Value.ToString();
-                        token.UUID = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Name"].Value.ToString();
-                        token.State = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["EnabledState"].Value.ToString();
-                        token.Description = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Description"].Value.ToString();
+                        token.Name = mInstance.CimInstanceProperties["ElementName"].Value.ToString();
+                        token.UUID = mInstance.CimInstanceProperties["Name"].Value.ToString();
+                        token.State = mInstance.CimInstanceProperties["EnabledState"].Value.ToString();
+                        token.Description = mInstance.CimInstanceProperties["Description"].Value.ToString();
 
                         // Read OS through Hyper-V KVP
                         IEnumerable<CimInstance> OsTypeResult;
-                        OsTypeResult = pCimSession.QueryInstances(cRootVirt, "WQL", cHyperVKvp + EscapeWql(((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Name"].Value.ToString()) + @"""");
+                        OsTypeResult = pCimSession.QueryInstances(cRootVirt, "WQL", cHyperVKvp + EscapeWql(mInstance.CimInstanceProperties["Name"].Value.ToString()) + @"""");
 
                         foreach (var mTypeInstance in OsTypeResult)
                         {
-                            if (((ushort[])((CimReadOnlyKeyedCollection<CimProperty>)mTypeInstance.CimInstanceProperties)["OperationalStatus"].Value)[0] == 2)
+                            if (((ushort[])mTypeInstance.CimInstanceProperties["OperationalStatus"].Value)[0] == 2)
                             {
                                 token.OS_Type = "Windows VM";
                             }
@@ -243,67 +242,67 @@ namespace MSLicenseAgent_NG
                     result = pCimSession.QueryInstances(@"root\Microsoft\SqlServer", "WQL", cNameScape);
                     foreach (var mInstance in result)
                     {
-                        if (((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Name"].Value.ToString().Contains("ComputerManagement"))
+                        if (mInstance.CimInstanceProperties["Name"].Value.ToString().Contains("ComputerManagement"))
                         {
                             IEnumerable<CimInstance> result2;
-                            result2 = pCimSession.QueryInstances(@"root\Microsoft\SqlServer\" + ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Name"].Value.ToString(), "WQL", cSQL_Service);
+                            result2 = pCimSession.QueryInstances(@"root\Microsoft\SqlServer\" + mInstance.CimInstanceProperties["Name"].Value.ToString(), "WQL", cSQL_Service);
                             foreach (var mInstance2 in result2)
                             {
 
                                 dynamic token = new JObject();
 
-                                string cProperty = (cSQLInstance + @"""" + EscapeWql(((CimReadOnlyKeyedCollection<CimProperty>)mInstance2.CimInstanceProperties)["ServiceName"].Value.ToString()) + @"""");
+                                string cProperty = (cSQLInstance + @"""" + EscapeWql(mInstance2.CimInstanceProperties["ServiceName"].Value.ToString()) + @"""");
                                 IEnumerable<CimInstance> result3;
-                                result3 = pCimSession.QueryInstances(@"root\Microsoft\SqlServer\" + ((CimReadOnlyKeyedCollection<CimProperty>)mInstance.CimInstanceProperties)["Name"].Value.ToString(), "WQL", cProperty);
+                                result3 = pCimSession.QueryInstances(@"root\Microsoft\SqlServer\" + mInstance.CimInstanceProperties["Name"].Value.ToString(), "WQL", cProperty);
                                 foreach (var mInstance3 in result3)
                                 {
-                                    String MsSQL_Property = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyName"].Value.ToString();
+                                    String MsSQL_Property = mInstance3.CimInstanceProperties["PropertyName"].Value.ToString();
 
                                     switch (MsSQL_Property)
                                     {
                                         case "SQLSTATES":
-                                            token.SQLStates = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyNumValue"].Value.ToString();
+                                            token.SQLStates = mInstance3.CimInstanceProperties["PropertyNumValue"].Value.ToString();
                                             break;
                                         case "VERSION":
-                                            token.Version = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyStrValue"].Value.ToString();
+                                            token.Version = mInstance3.CimInstanceProperties["PropertyStrValue"].Value.ToString();
                                             break;
                                         case "SPLEVEL":
-                                            token.SPLevel = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyNumValue"].Value.ToString();
+                                            token.SPLevel = mInstance3.CimInstanceProperties["PropertyNumValue"].Value.ToString();
                                             break;
                                         case "CLUSTERED":
-                                            token.Clustered = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyNumValue"].Value.ToString();
+                                            token.Clustered = mInstance3.CimInstanceProperties["PropertyNumValue"].Value.ToString();
                                             break;
                                         case "INSTALLPATH":
-                                            token.InstallPath = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyStrValue"].Value.ToString();
+                                            token.InstallPath = mInstance3.CimInstanceProperties["PropertyStrValue"].Value.ToString();
                                             break;
                                         case "DATAPATH":
-                                            token.DataPath = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyStrValue"].Value.ToString();
+                                            token.DataPath = mInstance3.CimInstanceProperties["PropertyStrValue"].Value.ToString();
                                             break;
                                         case "LANGUAGE":
-                                            token.Language = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyNumValue"].Value.ToString();
+                                            token.Language = mInstance3.CimInstanceProperties["PropertyNumValue"].Value.ToString();
                                             break;
                                         case "FILEVERSION":
-                                            token.FileVersion = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyStrValue"].Value.ToString();
+                                            token.FileVersion = mInstance3.CimInstanceProperties["PropertyStrValue"].Value.ToString();
                                             break;
                                         case "REGROOT":
-                                            token.RegRoot = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyStrValue"].Value.ToString();
+                                            token.RegRoot = mInstance3.CimInstanceProperties["PropertyStrValue"].Value.ToString();
                                             break;
                                         case "SKU":
-                                            token.SKU = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyNumValue"].Value.ToString();
+                                            token.SKU = mInstance3.CimInstanceProperties["PropertyNumValue"].Value.ToString();
                                             break;
                                         case "SKUNAME":
-                                            token.SKUName = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyStrValue"].Value.ToString();
+                                            token.SKUName = mInstance3.CimInstanceProperties["PropertyStrValue"].Value.ToString();
                                             break;
                                         case "INSTANCEID":
-                                            token.InstanceID = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyStrValue"].Value.ToString();
+                                            token.InstanceID = mInstance3.CimInstanceProperties["PropertyStrValue"].Value.ToString();
                                             break;
                                         case "ISWOW64":
-                                            token.IsWOW64 = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyNumValue"].Value.ToString();
+                                            token.IsWOW64 = mInstance3.CimInstanceProperties["PropertyNumValue"].Value.ToString();
                                             break;
                                         case "VSNAME":
                                             try
                                             {
-                                                token.VSName = ((CimReadOnlyKeyedCollection<CimProperty>)mInstance3.CimInstanceProperties)["PropertyNumValue"].Value.ToString();
+                                                token.VSName = mInstance3.CimInstanceProperties["PropertyNumValue"].Value.ToString();
                                             }
                                             catch
                                             { }

@@ -47,11 +47,11 @@ namespace Microsoft.Management.Infrastructure
         internal CimInstance(string pClassName, JObject pProperties)
         {
             _className = pClassName;
-            CimInstanceProperties = new CimReadOnlyKeyedCollection<CimProperty>(
+            CimInstanceProperties = new CimKeyedCollection<CimProperty>(
                 pProperties.Properties().ToDictionary(p => p.Name, p => new CimProperty(p.Value), StringComparer.OrdinalIgnoreCase));
         }
 
-        public CimReadOnlyKeyedCollection<CimProperty> CimInstanceProperties { get; }
+        public CimKeyedCollection<CimProperty> CimInstanceProperties { get; }
 
         public override string ToString()
         {

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 
 namespace Microsoft.Management.Infrastructure.Generic
 {
-    public class CimReadOnlyKeyedCollection<T> where T : class
+    public class CimKeyedCollection<T> where T : class
     {
         private readonly IDictionary<string, T> _items;
 
-        internal CimReadOnlyKeyedCollection(IDictionary<string, T> pItems)
+        internal CimKeyedCollection(IDictionary<string, T> pItems)
         {
             _items = pItems;
         }
