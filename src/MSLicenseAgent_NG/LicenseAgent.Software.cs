@@ -20,7 +20,7 @@ namespace MSLicenseAgent_NG
             string cSWFeatures = @"Select * From Win32_OptionalFeature where installstate = 1";
             string cHypervVM = @"Select * From Msvm_ComputerSystem where description like ""%Virtual%""";
             string cHyperVKvp = @"select * from Msvm_KvpExchangeComponent where SystemName = """;
-            string cNameScape = @"Select __RELPATH From __NAMESPACE";
+            string cNameSpace = @"Select __RELPATH From __NAMESPACE";
             string cSQL_Service = @"Select * From SqlService where SQLServiceType = 1";
             string cSQLInstance = @"Select * From SqlServiceAdvancedProperty where ServiceName = ";
             string cTSLKeyPacket = @"Select * From Win32_TSLicenseKeyPack";
@@ -239,7 +239,7 @@ namespace MSLicenseAgent_NG
                 // SQL Installation
                 try
                 {
-                    result = pCimSession.QueryInstances(@"root\Microsoft\SqlServer", "WQL", cNameScape);
+                    result = pCimSession.QueryInstances(@"root\Microsoft\SqlServer", "WQL", cNameSpace);
                     foreach (var mInstance in result)
                     {
                         if (mInstance.CimInstanceProperties["Name"].Value.ToString().Contains("ComputerManagement"))

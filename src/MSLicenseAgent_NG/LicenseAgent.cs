@@ -13,7 +13,7 @@ namespace MSLicenseAgent_NG
         static string target = "localhost";
         static string version = Assembly.GetExecutingAssembly().GetName().Version.ToString().Substring(0, 5);
         static string postURL = Environment.GetEnvironmentVariable("MSLA_POST_URL") ?? "https://reports.example/api/server/report";
-        static string udateURL = Environment.GetEnvironmentVariable("MSLA_UPDATE_URL") ?? "https://updates.example/licenseAgent/latest/";
+        static string updateURL = Environment.GetEnvironmentVariable("MSLA_UPDATE_URL") ?? "https://updates.example/licenseAgent/latest/";
 
         private void uninstall(Helper pHelper, bool pDebug)
         {
@@ -78,16 +78,16 @@ namespace MSLicenseAgent_NG
 
                     try
                     {
-                        CimSession cinSession = CimSession.Create(target);
+                        CimSession cimSession = CimSession.Create(target);
                         Console.Write("[!] Gathering system data for " + target);
 
                         try
                         {
-                            if (la.getHardware(cinSession, ref output, helper, debug) == 0)
+                            if (la.getHardware(cimSession, ref output, helper, debug) == 0)
                             {
                                 if (debug) { helper.WriteColor("[!!!] Hardwarescan erfolgreich", ConsoleColor.DarkGray); }
 
-                                if (la.getSoftware(cinSession, ref output, helper, debug) == 0)
+                                if (la.getSoftware(cimSession, ref output, helper, debug) == 0)
                                 {
                                     if (debug) { helper.WriteColor("[!!!] Softwarescan erfolgreich", ConsoleColor.DarkGray); }
                                     helper.WriteColor("\t- OK", ConsoleColor.Green);
@@ -101,7 +101,7 @@ namespace MSLicenseAgent_NG
                                         {
 
                                             helper.WriteColor("\t\t- OK", ConsoleColor.Green);
-                                            var updateResult = await helper.Autoupdate(udateURL);
+                                            var updateResult = await helper.Autoupdate(updateURL);
 
                                             //Request ok but result was not as expected
                                             if (updateResult != "")
@@ -119,7 +119,7 @@ namespace MSLicenseAgent_NG
                                         helper.WriteError(result + "\n");
                                     }
 
-                                    cinSession.Close();
+                                    cimSession.Close();
 
 
                                 }
