@@ -101,9 +101,8 @@ namespace MSLicenseAgent_NG
                     foreach (var mInstance in result)
                     {
                         DateTime vInstallDate = DateTime.Parse(mInstance.CimInstanceProperties["InstallDate"].Value.ToString());
-                        DateTime vDatumHeute = vInstallDate.Date;
 
-                        pContainer.Software.Hostinfo.Installdate = vDatumHeute.ToString().Remove(10);
+                        pContainer.Software.Hostinfo.Installdate = vInstallDate.Date.ToString().Remove(10);
                         pContainer.Software.Hostinfo.Os = mInstance.CimInstanceProperties["Caption"].Value.ToString();
                         if (pContainer.Software.Hostinfo.Os.Value.Contains("2008"))
                         {
@@ -326,14 +325,12 @@ namespace MSLicenseAgent_NG
                 string[] dirs = System.IO.Directory.Exists(@"C:\Program Files (x86)\") ? System.IO.Directory.GetDirectories(@"C:\Program Files (x86)\", "Microsoft*SQL*") : new string[0];
                 for (int i = 0; i < dirs.Length; i++)
                 {
-                    string path = dirs[i];
-                    pHelper.ScanLogs(path, ref pContainer);
+                    pHelper.ScanLogs(dirs[i], ref pContainer);
                 }
                 dirs = System.IO.Directory.GetDirectories(@"C:\Program Files\", "Microsoft*SQL*");
                 for (int i = 0; i < dirs.Length; i++)
                 {
-                    string path = dirs[i];
-                    pHelper.ScanLogs(path, ref pContainer);
+                    pHelper.ScanLogs(dirs[i], ref pContainer);
                 }
 
                 return 0;
